@@ -45,7 +45,6 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public Player Sender;
-        public PhotonView photonView;
     }
 
     public class PhotonView : MonoBehaviour
@@ -80,7 +79,7 @@ namespace Photon.Pun
             {
                 return;
             }
-            var info = new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer, photonView = this };
+            var info = new PhotonMessageInfo { Sender = PhotonNetwork.LocalPlayer };
             foreach (Component c in gameObject.components.ToArray())
             {
                 if (c is not MonoBehaviour behaviour)

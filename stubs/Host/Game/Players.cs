@@ -168,7 +168,6 @@ public class CameraAim : MonoBehaviour
     public Vector3 aimTarget;
     public float aimTimer;
     public int aimPriority;
-    public GameObject aimSource;
     // Another system's aim override, which OverrideAimStop ends.
     public bool overrideAim;
 
@@ -186,7 +185,6 @@ public class CameraAim : MonoBehaviour
         aimTarget = position;
         aimTimer = Mathf.Max(aimTimer, time);
         aimPriority = priority;
-        aimSource = obj;
     }
 
     public void OverrideAimStop()

@@ -108,7 +108,6 @@ namespace UnityEngine
     public struct AnimatorClipInfo
     {
         public AnimationClip clip;
-        public float weight;
     }
 
     /// <summary>
@@ -147,7 +146,7 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1) => Play(stateName, layer);
 
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) =>
-            current == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = current, weight = 1f } };
+            current == null ? new AnimatorClipInfo[0] : new[] { new AnimatorClipInfo { clip = current } };
 
         /// <summary>Back to the controller's defaults: no parameters set, no state playing.</summary>
         public void Rebind()
@@ -227,7 +226,7 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "Player", "PhysGrabObject", "Enemy" };
+        private static readonly string[] Names = { "Default", "Player", "PhysGrabObject", "Enemy" };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(Names, layerName);
 
@@ -328,7 +327,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
         public bool hit;
     }
 
@@ -349,7 +347,7 @@ namespace UnityEngine.AI
                 if (d <= best)
                 {
                     best = d;
-                    hit = new NavMeshHit { position = top, distance = d, hit = true };
+                    hit = new NavMeshHit { position = top, hit = true };
                 }
             }
             return hit.hit;

@@ -458,22 +458,15 @@ public static class EngineLoop
         Time.frameCount++;
 
         var behaviours = new List<MonoBehaviour>();
-        foreach (GameObject go in GameObject.All.ToArray())
+        foreach (Component c in Object.FindObjectsOfType<Component>())
         {
-            if (!go.activeInHierarchy)
+            if (c is Rigidbody rb)
             {
-                continue;
+                rb.position += rb.velocity * deltaTime;
             }
-            foreach (Component c in go.components)
+            else if (c is MonoBehaviour mb)
             {
-                if (c is Rigidbody rb)
-                {
-                    rb.position += rb.velocity * deltaTime;
-                }
-                else if (c is MonoBehaviour mb)
-                {
-                    behaviours.Add(mb);
-                }
+                behaviours.Add(mb);
             }
         }
         foreach (MonoBehaviour mb in behaviours)
