@@ -82,7 +82,15 @@ internal static class Program
         }
 
         Transform lureSource = null;
-        Run(() => (lureSource = mimic.transform.Find("MimicVoiceSource")) != null && lureSource.GetComponent<AudioSource>().isPlaying, 60f, "the voice lure");
+        float stalkSpeed = 0f;
+        Run(() =>
+        {
+            if (mimic.currentState == EnemyMimic.State.Stalk)
+            {
+                stalkSpeed = Mathf.Max(stalkSpeed, mimic.mimicAnimator.GetFloat("Speed"));
+            }
+            return (lureSource = mimic.transform.Find("MimicVoiceSource")) != null && lureSource.GetComponent<AudioSource>().isPlaying;
+        }, 60f, "the voice lure");
         AudioSource lure = lureSource.GetComponent<AudioSource>();
         Vector3 lurePosition = lureSource.position;
 
@@ -90,7 +98,16 @@ internal static class Program
         other.isDisabled = true;
         other.playerDeathHead.transform.position = mimic.transform.position + new Vector3(4f, 0.2f, 0f);
         other.playerDeathHead.triggered = true;
-        Run(() => mimic.hurtCollider.gameObject.activeSelf, 30f, "the jumpscare kill");
+        string huntBand = "(none)";
+        Run(() =>
+        {
+            Animator disguised = mimic.disguiseRigParent.GetComponentInChildren<Animator>();
+            if (mimic.currentState == EnemyMimic.State.Hunt && disguised != null)
+            {
+                huntBand = disguised.GetCurrentAnimatorClipInfo(0)[0].clip.name;
+            }
+            return mimic.hurtCollider.gameObject.activeSelf;
+        }, 30f, "the jumpscare kill");
         Vector3 killPosition = mimic.hurtCollider.transform.position;
         Run(() => mimic.currentState == EnemyMimic.State.SeekCorpse, 5f, "the return to SeekCorpse");
 
@@ -103,6 +120,9 @@ internal static class Program
         Console.WriteLine($"J6 states: {string.Join(" -> ", States)}");
         Console.WriteLine($"J7 disguise: cosmetics [{string.Join(", ", disguise.cosmeticEquippedRaw)}] colours [{string.Join(", ", disguise.colorsEquipped)}] on {disguise.name}");
         Console.WriteLine($"J9 jumpscare: kill collider enabled at {killPosition} on Player 1 (vision point {local.PlayerVisionTarget.VisionTransform.position})");
+        AudioSource steps = mimic.GetComponent<AudioSource>();
+        Console.WriteLine($"J10 disguise animation: '{huntBand}' while hunting");
+        Console.WriteLine($"J11 native locomotion: animator Speed up to {stalkSpeed:F1} while stalking; {(steps == null ? 0 : steps.oneShots.Count)} footstep sound(s), as the blank rig's foot bones never move");
         return 0;
     }
 
