@@ -151,8 +151,6 @@ public struct Quaternion
         float n = MathF.Sqrt(Dot(q, q));
         return new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n);
     }
-
-    public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
 }
 
 public static class Mathf

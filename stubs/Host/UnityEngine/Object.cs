@@ -32,8 +32,6 @@ public class Object
 
     public override int GetHashCode() => base.GetHashCode();
 
-    public override string ToString() => name;
-
     public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
         if (original is not GameObject source)
@@ -116,8 +114,6 @@ public sealed class GameObject : Object
     {
         activeSelfField = active;
     }
-
-    public GameObject gameObject => this;
 
     public bool activeSelf => activeSelfField;
 
