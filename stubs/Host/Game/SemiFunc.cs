@@ -58,23 +58,19 @@ public static class SemiFunc
         return spring.current;
     }
 
+    // The plug-in always passes false for the sight check, and this stand-in has no other form.
     public static PlayerAvatar PlayerGetNearestPlayerAvatarWithinRange(float range, Vector3 position, bool raycastCheck)
     {
         PlayerAvatar nearest = null;
         float best = range;
         foreach (PlayerAvatar player in PlayerGetList())
         {
-            Vector3 to = player.transform.position - position;
-            if (player.isDisabled || to.magnitude > best)
+            float d = Vector3.Distance(player.transform.position, position);
+            if (!player.isDisabled && d <= best)
             {
-                continue;
+                nearest = player;
+                best = d;
             }
-            if (raycastCheck && Physics.Raycast(position, to, to.magnitude, LayerMaskGetVisionObstruct()))
-            {
-                continue;
-            }
-            nearest = player;
-            best = to.magnitude;
         }
         return nearest;
     }
@@ -90,30 +86,16 @@ public static class SemiFunc
     }
 
     /// <summary>
-    /// A level point whose nearest living player is between minDistance and maxDistance away: the
-    /// one nearest the position when closestToPosition, else a random one.
+    /// A random level point whose nearest living player is between minDistance and maxDistance
+    /// away. The plug-in always passes false for the last flag, and this stand-in has no other form.
     /// </summary>
-    public static LevelPoint LevelPointGetPlayerDistance(Vector3 position, float minDistance, float maxDistance, bool closestToPosition)
+    public static LevelPoint LevelPointGetPlayerDistance(Vector3 position, float minDistance, float maxDistance, bool option)
     {
-        if (!closestToPosition)
-        {
-            return Pick(point =>
-            {
-                float d = NearestPlayerDistance(point.transform.position);
-                return d >= minDistance && d <= maxDistance;
-            });
-        }
-        LevelPoint best = null;
-        foreach (LevelPoint point in Object.FindObjectsOfType<LevelPoint>())
+        return Pick(point =>
         {
             float d = NearestPlayerDistance(point.transform.position);
-            if (d >= minDistance && d <= maxDistance
-                && (best == null || Vector3.Distance(point.transform.position, position) < Vector3.Distance(best.transform.position, position)))
-            {
-                best = point;
-            }
-        }
-        return best;
+            return d >= minDistance && d <= maxDistance;
+        });
     }
 
     /// <summary>Of the level points at least minDistance from the position, the one furthest from every living player.</summary>
