@@ -378,8 +378,8 @@ public static class MimicVoicePlayback
         // 0.02 s is 960 samples at 48 kHz. This ramps both ends from silence to avoid clicks.
         EdgeFade(f, (int)(sampleRate * 0.02f));
 
-        // A new clip is created on every lure. The old clip is only replaced on the source, not
-        // destroyed here.
+        // A new clip is created on every lure. The old clip is destroyed where the source lets
+        // go of it.
         AudioClip clip = AudioClip.Create("MimicVoiceLure", f.Length, 1, sampleRate, false);
         clip.SetData(f, 0);
 
@@ -396,6 +396,7 @@ public static class MimicVoicePlayback
         AudioSource src = t.GetComponent<AudioSource>();
         if (src == null) src = t.gameObject.AddComponent<AudioSource>();
 
+        if (src.clip != null) UnityEngine.Object.Destroy(src.clip);
         src.clip = clip;
         src.volume = 0.9f;
         src.spatialBlend = 1f;
@@ -575,11 +576,17 @@ public static class MimicTTSPlayback
 
         // The clone copies the player's TTS setup, including its voice table, as a child of the
         // Mimic.
-        GameObject host = UnityEngine.Object.Instantiate(template.gameObject, mimic.transform);
+        // It is built under an inactive holder, so its PhotonViews never wake with the player's
+        // view IDs, and moves to the Mimic once they are stripped.
+        var holder = new GameObject("MimicTTSHolder");
+        holder.SetActive(false);
+        GameObject host = UnityEngine.Object.Instantiate(template.gameObject, holder.transform);
         host.transform.localPosition = Vector3.up * 1.8f; // a mouth-height voice source, child of the body
         // The clone inherited the template's PhotonViews - strip all of them.
         foreach (var pv2 in host.GetComponentsInChildren<Photon.Pun.PhotonView>(true))
-            UnityEngine.Object.Destroy(pv2);
+            UnityEngine.Object.DestroyImmediate(pv2);
+        host.transform.SetParent(mimic.transform, false);
+        UnityEngine.Object.Destroy(holder);
         var cloned = host.GetComponent<TTSVoice>();
         if (cloned == null) cloned = host.GetComponentInChildren<TTSVoice>(true);
         if (cloned == null) { UnityEngine.Object.Destroy(host); return null; }

@@ -855,15 +855,15 @@ public class EnemyMimic : MonoBehaviour
                 foreach (PhotonView view in disguiseRigInstance.GetComponentsInChildren<PhotonView>(true))
                 {
                     // Cloned PhotonViews would carry the source player's network identity, so they
-                    // are destroyed before the parent reactivates.
-                    Destroy(view);
+                    // are destroyed at once, before the parent reactivates.
+                    DestroyImmediate(view);
                 }
 
                 foreach (PlayerNameChecker nameChecker in disguiseRigInstance.GetComponentsInChildren<PlayerNameChecker>(true))
                 {
                     if (nameChecker != null)
                     {
-                        Destroy(nameChecker);
+                        DestroyImmediate(nameChecker);
                     }
                 }
 
@@ -2140,6 +2140,8 @@ public class EnemyMimic : MonoBehaviour
 
     void ClaimCorpse(PlayerDeathHead head)
     {
+        // A claim still held from a state left by a stun or a forced leave is given up first.
+        ReleaseCorpseClaim();
         corpseTarget = head;
         // ClaimedHeads is static and shared across every Mimic, so two Mimics never go for the
         // same head. ClearRunStatics empties it between runs.

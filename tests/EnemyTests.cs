@@ -52,9 +52,9 @@ public class EnemyTests
         EnemyMimic forced = Level.Mimic(Vector3.zero, debugForceSpawn: true);
         forced.DebugForceImpersonate(local);
         HostWorld.Spawn(forced);
+        HostWorld.Run(1.1f);
         Assert.Equal(0, forced.disguiseRigParent.childCount);
         Assert.True(forced.mimicVisualsRoot.gameObject.activeSelf);
-        HostWorld.Run(1.1f);
         Assert.Equal(State.Idle, forced.currentState);
     }
 
@@ -192,7 +192,7 @@ public class EnemyTests
     public void J7_MimicWalksToTheHeadAndBuildsTheDeadPlayersDisguise()
     {
         Level.Load(true);
-        Level.Local(new Vector3(40f, 0f, 40f));
+        PlayerAvatar local = Level.Local(new Vector3(40f, 0f, 40f));
         PlayerAvatar other = Level.Other(new Vector3(-40f, 0f, -40f));
         EnemyMimic mimic = Level.Mimic(Vector3.zero);
         HostWorld.Run(1.1f);
@@ -207,6 +207,7 @@ public class EnemyTests
         Assert.Equal(new[] { 8, 9 }, cosmetics.colorsEquipped);
         Assert.All(cosmetics.cosmeticEquipped, c => Assert.Same(rig, c.transform.parent.parent));
         Assert.Empty(rig.GetComponentsInChildren<PhotonView>(true));
+        Assert.Same(local.playerAvatarVisuals.GetComponent<PhotonView>(), PhotonView.Find(1002));
         Assert.Empty(rig.GetComponentsInChildren<PlayerNameChecker>(true));
         PlayerAvatarVisuals visuals = rig.GetComponent<PlayerAvatarVisuals>();
         Assert.Equal((false, null), (visuals.enabled, visuals.playerAvatar));
@@ -220,11 +221,12 @@ public class EnemyTests
     }
 
     [Fact]
-    public void Corpses_AClaimedHeadIsLeftToItsMimic_ALostHeadIsBlacklistedForTwelveSeconds()
+    public void Corpses_AClaimedHeadIsLeftToItsMimic_ALostHeadIsBlacklistedForTwelveSeconds_AStunnedMimicsNextClaimFreesTheOld()
     {
         Level.Load(false);
         Level.Local(new Vector3(40f, 0f, 40f));
         PlayerAvatar other = Level.Other(new Vector3(-40f, 0f, -40f));
+        PlayerAvatar third = Level.Other(new Vector3(40f, 0f, -40f), 2002);
         EnemyMimic first = Level.Mimic(Vector3.zero);
         EnemyMimic second = HostWorld.AddMimic(3002, new Vector3(0f, 0f, 10f));
         HostWorld.Spawn(second);
@@ -247,6 +249,14 @@ public class EnemyTests
             return first.currentState == State.SeekCorpse;
         }, 15f));
         Assert.InRange(Time.time - lost, 11.9f, 12.2f);
+
+        first.enemy.stunned = true;
+        HostWorld.Frame();
+        first.enemy.stunned = false;
+        HostWorld.Frame();
+        Level.Kill(third, first.transform.position + new Vector3(-3f, 0.2f, 0f));
+        Assert.True(HostWorld.RunUntil(() => first.currentState == State.SeekCorpse, 1f));
+        Assert.False(Claimed(other.playerDeathHead));
     }
 
     [Fact]

@@ -195,6 +195,7 @@ public class VoiceTests
 
         Assert.Null(clone.playerAvatar);
         Assert.Empty(clone.GetComponentsInChildren<PhotonView>(true));
+        Assert.Same(local.GetComponentInChildren<TTSVoice>().GetComponent<PhotonView>(), PhotonView.Find(1003));
         Assert.Equal(Vector3.up * 1.8f, clone.transform.localPosition);
         Assert.Equal(("come here", 1f, 1f, 20f, AudioRolloffMode.Linear), (source.clip.name, source.spatialBlend, source.minDistance, source.maxDistance, source.rolloffMode));
         HostWorld.Run(0.5f);

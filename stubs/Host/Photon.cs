@@ -1,6 +1,7 @@
 // Stand-in for Photon PUN and Photon Voice. There is no network here: a room is one machine
 // whose local player the host names, and an RPC to All runs at once on this machine.
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -53,19 +54,29 @@ namespace Photon.Pun
         // Null for a view that no remote player owns, which this machine counts as its own.
         public Player Owner;
 
+        // The room's views by ID: a view registers when it wakes and leaves when it is destroyed.
+        // A view that wakes with an ID already taken replaces the one registered under it.
+        private static readonly Dictionary<int, PhotonView> Registered = new Dictionary<int, PhotonView>();
+
         public bool IsMine => Owner == null || Owner.IsLocal;
 
-        public static PhotonView Find(int viewID)
+        public static PhotonView Find(int viewID) => Registered.TryGetValue(viewID, out PhotonView view) ? view : null;
+
+        private void Awake()
         {
-            foreach (GameObject go in GameObject.All.ToArray())
+            if (Registered.TryGetValue(ViewID, out PhotonView taken) && taken != this)
             {
-                PhotonView view = go.GetComponent<PhotonView>();
-                if (view != null && view.ViewID == viewID)
-                {
-                    return view;
-                }
+                Debug.LogError($"[PhotonView] view ID {ViewID} of '{taken.name}' is taken over by '{name}'.");
             }
-            return null;
+            Registered[ViewID] = this;
+        }
+
+        private void OnDestroy()
+        {
+            if (Registered.TryGetValue(ViewID, out PhotonView view) && view == this)
+            {
+                Registered.Remove(ViewID);
+            }
         }
 
         /// <summary>

@@ -119,7 +119,7 @@ namespace UnityEngine.SceneManagement
             {
                 if (go && go.transform.parent == null && !go.keepOnLoad)
                 {
-                    Object.Destroy(go);
+                    Object.DestroyImmediate(go);
                 }
             }
             sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);

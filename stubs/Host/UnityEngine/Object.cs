@@ -41,7 +41,16 @@ public class Object
         return (T)(Object)Cloning.CloneTree(source, parent);
     }
 
+    // As in the engine, the object stays live until the end of the frame.
     public static void Destroy(Object obj)
+    {
+        if (obj)
+        {
+            EngineLoop.DestroyAtFrameEnd(obj);
+        }
+    }
+
+    public static void DestroyImmediate(Object obj)
     {
         if (!obj)
         {
@@ -51,9 +60,16 @@ public class Object
         {
             go.DestroyTree();
         }
-        else if (obj is Component c && c is not Transform)
+        else if (obj is Component c)
         {
-            c.gameObject.RemoveComponent(c);
+            if (c is not Transform)
+            {
+                c.gameObject.RemoveComponent(c);
+            }
+        }
+        else
+        {
+            obj.destroyed = true;
         }
     }
 
@@ -440,11 +456,12 @@ public sealed class WaitForSecondsRealtime
 /// <summary>
 /// The engine's frame loop. The host calls RunFrame once per frame with the frame's length:
 /// Start before a component's first Update, Update on enabled components of active objects,
-/// then the coroutines that are due.
+/// then the coroutines that are due; last, the objects given to Destroy during the frame go.
 /// </summary>
 public static class EngineLoop
 {
     private static readonly List<Coroutine> Running = new List<Coroutine>();
+    private static readonly List<Object> Doomed = new List<Object>();
 
     public static void RunFrame(float deltaTime)
     {
@@ -488,6 +505,20 @@ public static class EngineLoop
             }
         }
         Running.RemoveAll(co => co.done);
+        while (Doomed.Count > 0)
+        {
+            Object doomed = Doomed[0];
+            Doomed.RemoveAt(0);
+            Object.DestroyImmediate(doomed);
+        }
+    }
+
+    internal static void DestroyAtFrameEnd(Object obj)
+    {
+        if (!Doomed.Contains(obj))
+        {
+            Doomed.Add(obj);
+        }
     }
 
     private static bool Live(MonoBehaviour mb) => mb && mb.enabled && mb.gameObject.activeInHierarchy;
