@@ -903,7 +903,7 @@ public class EnemyMimic : MonoBehaviour
             // list is empty.
             if (disguiseCosmetics.cosmeticParents == null || disguiseCosmetics.cosmeticParents.Count == 0)
             {
-                Debug.LogError("EnemyMimic: disguiseRigTemplate's PlayerCosmetics.cosmeticParents is empty - SetupCosmetics will NRE inside InstantiateCosmetic() (confirmed failure mode, DECISIONS.md 21:5x). Wire cosmeticParents on the template prefab in the Editor before Impersonate can work.", this);
+                Debug.LogError("EnemyMimic: disguiseRigTemplate's PlayerCosmetics.cosmeticParents is empty - SetupCosmetics will NRE inside InstantiateCosmetic(). Wire cosmeticParents on the template prefab in the Editor before Impersonate can work.", this);
                 return;
             }
 
@@ -1639,7 +1639,7 @@ public class EnemyMimic : MonoBehaviour
             return;
         }
 
-        Debug.LogError("[EnemyMimic][JumpscareKill] hurtCollider is NULL - prefab has no playerKill HurtCollider child, so NO KILL will land. This is the C3 gap.");
+        Debug.LogError("[EnemyMimic][JumpscareKill] hurtCollider is NULL - prefab has no playerKill HurtCollider child, so NO KILL will land.");
     }
 
 
