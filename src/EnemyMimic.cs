@@ -245,8 +245,7 @@ public class EnemyMimic : MonoBehaviour
         {
             loggedAnimParams = true;
             StringBuilder sb = new StringBuilder("[EnemyMimic][AnimParams] native mimicAnimator params: ");
-            AnimatorControllerParameter[] bparams = mimicAnimator.parameters;
-            foreach (AnimatorControllerParameter p in bparams) sb.Append(p.name).Append('(').Append(p.type).Append(") ");
+            foreach (AnimatorControllerParameter p in mimicAnimator.parameters) sb.Append(p.name).Append('(').Append(p.type).Append(") ");
             Debug.Log(sb.ToString(), this);
         }
 
@@ -434,7 +433,7 @@ public class EnemyMimic : MonoBehaviour
             stateImpulse = false;
             stateTimer = 1f;
 
-            bool playerFound = false;
+            bool destinationFound = false;
 
             // Pick a level point 8-40m away whose nearest-player distance is closest to 12m.
             // Fall back to any level point if none is valid.
@@ -471,21 +470,21 @@ public class EnemyMimic : MonoBehaviour
 
             if (bestLevelPoint)
             {
-                NavMeshHit _roamHit;
+                NavMeshHit roamHit;
                 // The destination is jittered up to 3m, then must hit the navmesh within 5m and
                 // have ground within 5m below.
-                if (NavMesh.SamplePosition(bestLevelPoint.transform.position + Random.insideUnitSphere * 3f, out _roamHit, 5f, NavMesh.AllAreas)
-                    && Physics.Raycast(_roamHit.position, Vector3.down, 5f, LayerMask.GetMask("Default")))
+                if (NavMesh.SamplePosition(bestLevelPoint.transform.position + Random.insideUnitSphere * 3f, out roamHit, 5f, NavMesh.AllAreas)
+                    && Physics.Raycast(roamHit.position, Vector3.down, 5f, LayerMask.GetMask("Default")))
                 {
                     enemy.NavMeshAgent.UpdateAgent(roamSpeed, roamAcceleration);
-                    enemy.NavMeshAgent.SetDestination(_roamHit.position);
+                    enemy.NavMeshAgent.SetDestination(roamHit.position);
 
-                    playerFound = true;
+                    destinationFound = true;
                 }
             }
 
             // If no destination is set, the impulse stays set and Roam retries next frame.
-            if (!playerFound)
+            if (!destinationFound)
             {
                 return;
             }
@@ -588,10 +587,10 @@ public class EnemyMimic : MonoBehaviour
         // Lost the lured player: go for a corpse if one is near, otherwise roam.
         if (!stalkTargetPlayer || stalkTargetPlayer.isDisabled)
         {
-            PlayerDeathHead _sLostCorpse = TryFindCorpse(corpseDetectionRadius);
-            if (_sLostCorpse != null)
+            PlayerDeathHead lostCorpse = TryFindCorpse(corpseDetectionRadius);
+            if (lostCorpse != null)
             {
-                ClaimCorpse(_sLostCorpse);
+                ClaimCorpse(lostCorpse);
                 UpdateState(State.SeekCorpse);
             }
             else
@@ -602,10 +601,10 @@ public class EnemyMimic : MonoBehaviour
         }
 
         // A corpse within detection range preempts the stalk.
-        PlayerDeathHead _preemptCorpse = TryFindCorpse(corpseDetectionRadius);
-        if (_preemptCorpse != null)
+        PlayerDeathHead preemptCorpse = TryFindCorpse(corpseDetectionRadius);
+        if (preemptCorpse != null)
         {
-            ClaimCorpse(_preemptCorpse);
+            ClaimCorpse(preemptCorpse);
             UpdateState(State.SeekCorpse);
             return;
         }
@@ -1321,11 +1320,11 @@ public class EnemyMimic : MonoBehaviour
                 return;
             }
 
-            Vector3 facePoint = jumpscareTarget.isLocal && Camera.main
+            Vector3 faceDirection = jumpscareTarget.isLocal && Camera.main
                 ? Camera.main.transform.forward // victim's own view -> model lands directly in front of them
                 : jumpscareTarget.transform.forward; // non-local: face where they're looking
 
-            Vector3 flat = facePoint;
+            Vector3 flat = faceDirection;
             flat.y = 0f;
             // If the facing vector is nearly vertical or zero, fall back to the side of the victim
             // the Mimic is already on.
@@ -1398,14 +1397,14 @@ public class EnemyMimic : MonoBehaviour
                 UpdateState(State.Hunt);
                 return;
             }
-            int landViewId = jumpscareTarget.photonView.ViewID;
+            int targetViewId = jumpscareTarget.photonView.ViewID;
             if (SemiFunc.IsMultiplayer())
             {
-                photonView.RPC("JumpscareKillRPC", RpcTarget.All, landViewId);
+                photonView.RPC("JumpscareKillRPC", RpcTarget.All, targetViewId);
             }
             else
             {
-                JumpscareKillRPC(landViewId);
+                JumpscareKillRPC(targetViewId);
             }
         }
         else
