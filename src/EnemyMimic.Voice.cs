@@ -175,7 +175,7 @@ public class MimicVoiceCapture : MonoBehaviour
 
     [PunRPC]
     private void VoiceViableRPC(int playerViewId,
-        Photon.Pun.PhotonMessageInfo info = default(Photon.Pun.PhotonMessageInfo))
+        PhotonMessageInfo info = default)
     {
         VoiceViablePlayers.Add(playerViewId);
     }
@@ -265,7 +265,7 @@ public class MimicVoiceCapture : MonoBehaviour
     }
 
     /// <summary>Send the chunks with a 0.09s pause after every second one.</summary>
-    private System.Collections.IEnumerator SendChunksPaced(byte[] bytes, int total, int chunkSize, int enemyViewId)
+    private IEnumerator SendChunksPaced(byte[] bytes, int total, int chunkSize, int enemyViewId)
     {
         for (int ci = 0; ci < total; ci++)
         {
@@ -301,7 +301,7 @@ public class MimicVoiceCapture : MonoBehaviour
 
     [PunRPC]
     private void TTSChatRPC(string text, int voiceIndex, int enemyViewId,
-        Photon.Pun.PhotonMessageInfo info = default(Photon.Pun.PhotonMessageInfo))
+        PhotonMessageInfo info = default)
     {
         // Only RPCs sent through this avatar's owner view are accepted in multiplayer.
         if (SemiFunc.IsMultiplayer() && !SemiFunc.OwnerOnlyRPC(info, view)) return;
@@ -310,7 +310,7 @@ public class MimicVoiceCapture : MonoBehaviour
 
     [PunRPC]
     private void VoiceChunkRPC(byte[] chunk, int chunkIndex, int totalChunks, int sampleRate, int enemyViewId,
-        Photon.Pun.PhotonMessageInfo info = default(Photon.Pun.PhotonMessageInfo))
+        PhotonMessageInfo info = default)
     {
         if (SemiFunc.IsMultiplayer() && !SemiFunc.OwnerOnlyRPC(info, view)) return;
         // Chunks larger than ChunkSize or with a negative index are dropped before they touch the
@@ -583,8 +583,8 @@ public static class MimicTTSPlayback
         GameObject host = UnityEngine.Object.Instantiate(template.gameObject, holder.transform);
         host.transform.localPosition = Vector3.up * 1.8f; // a mouth-height voice source, child of the body
         // The clone inherited the template's PhotonViews - strip all of them.
-        foreach (var pv2 in host.GetComponentsInChildren<Photon.Pun.PhotonView>(true))
-            UnityEngine.Object.DestroyImmediate(pv2);
+        foreach (var clonedView in host.GetComponentsInChildren<PhotonView>(true))
+            UnityEngine.Object.DestroyImmediate(clonedView);
         host.transform.SetParent(mimic.transform, false);
         UnityEngine.Object.Destroy(holder);
         var cloned = host.GetComponent<TTSVoice>();
