@@ -14,7 +14,7 @@ using UnityEngine;
 ///
 /// Playback: temp AudioClip (mono, RPC'd bytes) -> low-pass -> edge fade -> separate
 /// AudioSource child of the Mimic GameObject on the player-voice mixer group ->
-/// spatialBlend 1, maxDistance 20, logarithmic rolloff.
+/// spatialBlend 1, maxDistance 20, linear rolloff.
 /// </summary>
 public class MimicVoiceCapture : MonoBehaviour
 {

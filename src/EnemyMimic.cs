@@ -927,7 +927,7 @@ public class EnemyMimic : MonoBehaviour
         }
         catch (Exception e)
         {
-            Debug.LogError("EnemyMimic: disguise rig setup threw (cloned-rig detached-state?) - disguise skipped this attempt: " + e?.ToString());
+            Debug.LogError("EnemyMimic: disguise rig setup threw (cloned-rig detached-state?) - disguise skipped this attempt: " + e);
         }
     }
 
